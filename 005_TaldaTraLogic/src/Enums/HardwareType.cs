@@ -1,0 +1,8 @@
+namespace TaldaTra.Logic.Enums;
+
+public enum HardwareType
+{
+    PrinterReceipt,
+    PrinterLabel,
+    FlatbedScanner
+}

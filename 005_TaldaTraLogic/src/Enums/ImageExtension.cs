@@ -1,0 +1,9 @@
+namespace TaldaTra.Logic.Enums;
+
+public enum ImageExtension {
+    Png,
+    Jpeg,
+    Bmp,
+    Gif,
+    Tiff
+}

@@ -1,0 +1,7 @@
+namespace TaldaTra.Logic.Enums;
+
+public enum ScannerFeederType
+{
+    Adf = 1,
+    Flatbed = 2
+}

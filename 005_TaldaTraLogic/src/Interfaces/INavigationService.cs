@@ -1,0 +1,6 @@
+namespace TaldaTra.Logic.Interfaces;
+
+public interface INavigationService
+{
+    void RequestNavigate(string viewName);
+}

@@ -1,0 +1,6 @@
+namespace TaldaTra.Logic.Interfaces;
+
+public interface IPrintHtmlHelper
+{
+    Task Print(string printName, string contentHtml);
+}

@@ -1,0 +1,6 @@
+namespace TaldaTra.Logic.Interfaces;
+
+public interface IStaDispacher
+{
+    void Dispach(Action action);
+}

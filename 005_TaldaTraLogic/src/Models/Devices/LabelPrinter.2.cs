@@ -1,0 +1,33 @@
+/*
+ * Label printer device whose Id and Name change only through the constructor or subclasses; Type
+ * is always PrinterLabel.
+ */
+using TaldaTra.Logic.Enums;
+using TaldaTra.Logic.Interfaces;
+
+namespace TaldaTra.Logic.Models.Devices
+{
+    public class LabelPrinter : IDevice
+    {
+        public LabelPrinter(string id, string name)
+        {
+            Id = id;
+            Name = name;
+        }
+
+        public string Id { get; protected set; } //Unique Id
+
+        /// <summary>
+        /// Primary flags default to false and are independent of each other.
+        /// </summary>
+        public bool IsPrimaryTiny { get; set; }
+
+        public bool IsPrimaryLarge { get; set; }
+
+        public bool IsPrimaryNormal { get; set; }
+
+        public HardwareType Type => HardwareType.PrinterLabel;
+
+        public string Name { get; protected set; } //User friendly name
+    }
+}

@@ -1,0 +1,12 @@
+namespace TaldaTra.Logic.Models;
+
+public enum HardwareRole
+{
+    FlatBed,
+    Receipt,
+    Zebra,
+    ZebraLarge,
+    ZebraNormal,
+    ZebraTiny,
+
+}

@@ -1,0 +1,8 @@
+namespace TaldaTra.Logic.Models;
+
+public enum LabelSize
+{
+    Tiny,
+    Large,
+    Normal
+}

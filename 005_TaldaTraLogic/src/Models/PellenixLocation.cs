@@ -1,0 +1,17 @@
+namespace TaldaTra.Logic.Models;
+
+public class PellenixLocation
+{
+    public string? Id { get; set; }
+    public string? Name { get; set; }
+    public int? RestaurantId { get; set; }
+    public string? PosIp { get; set; }
+    public string? PostPort { get; set; }
+    public int? PosPwd { get; set; }
+    public string? PosHostNme { get; set; }
+    public string? IsPrimary { get; set; }
+
+    public int? CurrentFlag { get; set; }
+    public string? HardwareAgentVersion { get; set; }
+    public string? LastHwaVersion { get; set; }
+}
