@@ -16,3 +16,27 @@ public class Result
         return new Result<T, TK>(true, ok, default);
     }
 }
+
+/// <summary>
+/// Either a value (IsOk) or an error; the unused slot holds default.
+/// </summary>
+public class Result<T, TK>
+{
+    public Result(bool isOk, T? value, TK? error)
+    {
+        IsOk = isOk;
+        Value = value;
+        Error = error;
+    }
+
+    public bool IsOk { get; }
+    public bool IsError => !IsOk;
+    public T? Value { get; }
+    public TK? Error { get; }
+
+    public static Result<T, TK> Ok(T value) => new(true, value, default);
+
+    public static Result<T, TK> Failed(TK error) => new(false, default, error);
+
+    public override string ToString() => IsOk ? $"Ok: {Value}" : $"Failed: {Error}";
+}

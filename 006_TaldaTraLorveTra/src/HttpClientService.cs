@@ -287,7 +287,7 @@ private Result<HttpClient, string> InitializeHttpClient(string url)
 
     var httpClient = new HttpClient(handler)
     {
-        BaseAddress = new Uri(url),
+        BaseAddress = Uri.TryCreate(url, UriKind.Absolute, out var absoluteUrl) ? absoluteUrl : new Uri(HintsApiUrl),
         Timeout = TimeSpan.FromSeconds(15)
     };
 

@@ -43,7 +43,7 @@ public class LorveTraClient : ILorveTraClient
 
         _eventAggregator.GetEvent<InstanceSelected>().Subscribe(url =>
         {
-            _httpClientService.HintsApiUrl = $"https://{url}.stores.example/HintsService/v1.0/rest/";
+            _httpClientService.HintsApiUrl = Constants.HintsServiceUrl(url);
             _eventAggregator.GetEvent<InstanceSet>().Publish(url);
         });
 
@@ -57,7 +57,7 @@ public class LorveTraClient : ILorveTraClient
     
     public async Task<Result<List<PellenixLocation>, string>> GetAllLocations(PellenixStore store)
     {
-        var baseUrl = $"https://{store.GetUrlSafeIdentifier()}.stores.example/HintsService/v1.0/rest/";
+        var baseUrl = Constants.HintsServiceUrl(store.GetUrlSafeIdentifier());
         var requestUri = $"{baseUrl}" + "util/location/restaurant/1/get";
         
         _logger.LogInformation("Get all location request: {0}", requestUri);
@@ -69,7 +69,7 @@ public class LorveTraClient : ILorveTraClient
             if (apiResult.IsError)
                 return Result<List<PellenixLocation>, string>.Failed(apiResult.Error);
             
-            return Result<List<PellenixLocation>, string>.Ok(PellenixMapper.Map<LocationDto, PellenixLocation>(apiResult.Value.Data));
+            return Result<List<PellenixLocation>, string>.Ok(PellenixMapper.Map<Responses.LocationDto, PellenixLocation>(apiResult.Value.Data));
         }
         catch(Exception ex)
         {
@@ -79,7 +79,7 @@ public class LorveTraClient : ILorveTraClient
 
     public async Task<Result<DeviceQueue, string>> GetNextActionFromTheDeviceQueue(PellenixStore store, PellenixLocation location)
     {
-        var baseUrl = $"https://{store.GetUrlSafeIdentifier()}.stores.example/HintsService/v1.0/rest/";
+        var baseUrl = Constants.HintsServiceUrl(store.GetUrlSafeIdentifier());
         var path = $"hardware/activity/location/{location.Name}";
         var requestUri = $"{baseUrl}{path}";
 
@@ -126,7 +126,7 @@ public class LorveTraClient : ILorveTraClient
 
     public async Task<Result<string, string>> UpdateLocation(PellenixStore store, PellenixLocation location)
     {
-        var requestUri = $"https://{store.GetUrlSafeIdentifier()}.stores.example/HintsService/v1.0/rest/" + "util/location/update";
+        var requestUri = Constants.HintsServiceUrl(store.GetUrlSafeIdentifier()) + "util/location/update";
         
         _logger.LogInformation("Update location {name} request: {0}", location.Name, requestUri);
         
@@ -167,7 +167,7 @@ public class LorveTraClient : ILorveTraClient
 
     public async Task<Result<PellenixImage, string>> UploadImage(PellenixStore store, PellenixLocation location, string imagePath, string restaurantId, string fileDescription, string uploadType, string typeId, string detailName)
     {
-        var baseUrl = $"https://{store.GetUrlSafeIdentifier()}.stores.example/HintsService/v1.0/rest/";
+        var baseUrl = Constants.HintsServiceUrl(store.GetUrlSafeIdentifier());
         var requestUri = $"file/restaurant/1/image/upload/general";
         var path = $"{baseUrl}{requestUri}";
 
@@ -221,8 +221,8 @@ public class LorveTraClient : ILorveTraClient
     public async Task<Result<PellenixTokens, TaldaTra.Logic.Models.ErrorResponse>> Login(string username, string password)
     {
         _logger.LogInformation("BUILD CONFIGURATION: RELEASE");
-        _logger.LogInformation("Login attempt - API URL: https://gateway.central.example");
-        _logger.LogInformation("Login attempt - Login Path: https://gateway.central.example/auth-v2/login");
+        _logger.LogInformation("Login attempt - API URL: " + Constants.GatewayUrl);
+        _logger.LogInformation("Login attempt - Login Path: " + Constants.GatewayUrl + "/auth-v2/login");
         
         try
         {
@@ -235,7 +235,7 @@ public class LorveTraClient : ILorveTraClient
             var jsonString = JsonSerializer.Serialize(loginRequest);
             var base64EncodedString = Convert.ToBase64String(Encoding.UTF8.GetBytes(jsonString));
             var jsonContent = new StringContent($"\"{base64EncodedString}\"", Encoding.UTF8, "application/json");
-            var apiResult = await _httpClientService.PostApiCall<LoginResponseDto>("https://gateway.central.example/auth-v2/login", jsonContent, "MSO");
+            var apiResult = await _httpClientService.PostApiCall<LoginResponseDto>(Constants.GatewayUrl + "/auth-v2/login", jsonContent, "MSO");
 
             if (apiResult.IsOk)
             {
@@ -261,7 +261,7 @@ public class LorveTraClient : ILorveTraClient
 
     public async Task<Result<PellenixProfile, string>> GetProfile()
     {
-        var requestUri = "https://gateway.central.example/associate/v1/profile";
+        var requestUri = Constants.GatewayUrl + "/associate/v1/profile";
         _logger.LogInformation("Get profile request: {0}", requestUri);
 
         try
@@ -292,7 +292,7 @@ public class LorveTraClient : ILorveTraClient
 
     public async Task<Result<List<PellenixStore>, string>> GetEntityDetails(string organizationId, List<string> entityIds)
     {
-        var requestUri = $"https://gateway.central.example/organization/v1/organizations/{organizationId}/entities/details";
+        var requestUri = $"{Constants.GatewayUrl}/organization/v1/organizations/{organizationId}/entities/details";
         _logger.LogInformation("Get entity details request: {0}", requestUri);
         try
         {
@@ -333,7 +333,7 @@ public class LorveTraClient : ILorveTraClient
         try
         {
             _logger.LogInformation("Attempting token refresh");
-            var apiResult = await _httpClientService.PostApiCall<TokenDto>("https://gateway.central.example/auth-v2/tokens/refresh", formContent, "SellPellenix");
+            var apiResult = await _httpClientService.PostApiCall<TokenDto>(Constants.GatewayUrl + "/auth-v2/tokens/refresh", formContent, "SellPellenix");
             
             if (apiResult.IsOk)
             {

@@ -14,7 +14,7 @@ public class Settings
 
     public bool? UILock { get; set; }
 
-    public LanPrintersSettings LanPrintersSettings { get; set; }
+    public Services.LanPrintersSettings LanPrintersSettings { get; set; }
 
     public bool? EULAAccepted { get; set; }
 }

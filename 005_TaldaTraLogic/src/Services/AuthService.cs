@@ -2,7 +2,6 @@ using Microsoft.Extensions.Logging;
 using System;
 using System.Threading.Tasks;
 using CredentialManagement;
-using TaldaTra.Logic.Exceptions;
 using TaldaTra.Logic.Interfaces;
 using TaldaTra.Logic.Models;
 using TaldaTra.Shared;

@@ -185,7 +185,7 @@ public class StorageService : IStorageService
 
     private LanLabelPrinterSetting MapLanPrinterToSetting(List<LanLabelPrinter> printersToAdd, LabelSize labelSize)
     {
-        var printer = printersToAdd.FirstOrDefault();
+        var printer = printersToAdd.ElementAtOrDefault((int)labelSize);
         if (printer == null)
             return null;
 

@@ -2,7 +2,6 @@ using System.Text.Json;
 using System.Text.Json.Serialization;
 using CredentialManagement;
 using Prism.Events;
-using TaldaTra.Logic.Exceptions;
 using TaldaTra.Logic.Interfaces;
 using TaldaTra.Logic.Models;
 using TaldaTra.Shared;

@@ -3,6 +3,7 @@ using Microsoft.Extensions.Logging;
 using TaldaTra.Logic.Interfaces;
 using TaldaTra.Logic.Models;
 using Prism.Events;
+using TaldaTra.Shared.EventArgs;
 
 namespace TaldaTra.Logic.Services;
 
@@ -40,6 +41,7 @@ public class StoreService : IStoreService
         if (CurrentStore != null)
         {
             _logger.LogInformation("Setting current store to " + CurrentStore.Name);
+            _eventAggregator.GetEvent<InstanceSelected>().Publish(CurrentStore.GetUrlSafeIdentifier());
         }
     }
 

@@ -126,7 +126,7 @@ public class UpdateService : IUpdateService
             DownloadInstallerInProgress = true;
             _eventAggregator.GetEvent<NewVersionUpdate>().Publish();
             var downloadPath = _installersDir + "/PellenixDesktop.msix";
-            var downloadURL = "https://updates.example/PellenixDesktop.msix";
+            var downloadURL = Constants.UpdatesUrl + "/PellenixDesktop.msix";
             
             if (!Directory.Exists(_installersDir))
             {
@@ -161,7 +161,7 @@ public class UpdateService : IUpdateService
 
         try
         {
-            var versionAsString = await client.GetStringAsync("https://updates.example/latest_version.txt");
+            var versionAsString = await client.GetStringAsync(Constants.UpdatesUrl + "/latest_version.txt");
 
             Result<Version, string> result = ParseVersion(versionAsString);
             return result.IsError ? Result.Failed<Version, string>(result.Error) : Result.Ok<Version, string>(result.Value);

@@ -7,16 +7,8 @@ using TaldaTra.Logic.Interfaces;
 
 namespace TaldaTra.Logic.Models.Devices
 {
-    public class LabelPrinter : IDevice
+    public partial class LabelPrinter : IDevice
     {
-        public LabelPrinter(string id, string name)
-        {
-            Id = id;
-            Name = name;
-        }
-
-        public string Id { get; protected set; } //Unique Id
-
         /// <summary>
         /// Primary flags default to false and are independent of each other.
         /// </summary>
@@ -25,9 +17,5 @@ namespace TaldaTra.Logic.Models.Devices
         public bool IsPrimaryLarge { get; set; }
 
         public bool IsPrimaryNormal { get; set; }
-
-        public HardwareType Type => HardwareType.PrinterLabel;
-
-        public string Name { get; protected set; } //User friendly name
     }
 }

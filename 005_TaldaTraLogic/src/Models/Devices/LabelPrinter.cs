@@ -3,7 +3,7 @@ using TaldaTra.Logic.Interfaces;
 
 namespace TaldaTra.Logic.Models.Devices;
 
-public class LabelPrinter: IDevice
+public partial class LabelPrinter: IDevice
 {
     public LabelPrinter(string id, string name = "")
     {
