@@ -1,5 +1,9 @@
+using System.IO;
+using System.Runtime.InteropServices;
 using WIA;
+using TaldaTra.Hardware.Windows.Resources;
 using TaldaTra.Logic.Enums;
+using TaldaTra.Shared;
 using TaldaTra.Logic.Interfaces;
 using Microsoft.Extensions.Logging;
 using System.Text.Json;
@@ -26,6 +30,67 @@ namespace TaldaTra.Hardware.Windows
         public HardwareType Type => HardwareType.FlatbedScanner;
         public string Name { get; set; }
         public bool IsPrimary { get; set; }
+
+        public FlatbedScanner(ILogger<FlatbedScanner> logger, DeviceInfo deviceInfo)
+        {
+            _logger = logger;
+            _scannerDeviceInfo = deviceInfo;
+            Id = deviceInfo.DeviceID;
+            Name = WiaHelper.GetProperty(deviceInfo.Properties, "Name")?.ToString() ?? Id;
+            Description = WiaHelper.GetProperty(deviceInfo.Properties, "Description")?.ToString() ?? string.Empty;
+
+            try
+            {
+                _scannerDevice = deviceInfo.Connect();
+                _scannerItem = _scannerDevice.Items[1];
+                IsAvailable = true;
+            }
+            catch (COMException ex)
+            {
+                _error = WiaHelper.GetErrorText((uint)ex.ErrorCode);
+                _logger.LogWarning("Scanner {name} is not available: {error}", Name, _error);
+                IsAvailable = false;
+            }
+        }
+
+        /// <summary>
+        /// Scans one page into a new file of the given extension inside the folder filePath and
+        /// returns its path; a WIA failure returns its error text.
+        /// </summary>
+        public Result<string, string> ScanToFile(
+            string filePath,
+            ImageExtension extension = ImageExtension.Png,
+            int scanDpi = 200,
+            ScannerColorMode colorMode = ScannerColorMode.Color,
+            ScannerFeederType feederType = ScannerFeederType.Adf)
+        {
+            if (!IsAvailable)
+                return Result.Failed<string, string>(_error ?? WiaErrorCode.WIA_S_NO_DEVICE_AVAILABLE);
+
+            try
+            {
+                AdjustFeederSetting(feederType);
+                if (feederType == ScannerFeederType.Adf &&
+                    (Convert.ToUInt32(WiaHelper.GetProperty(_scannerDevice!.Properties, WiaPropertyId.DPS_DOCUMENT_HANDLING_STATUS)) & FeedReady) == 0)
+                {
+                    return Result.Failed<string, string>(WiaHelper.GetErrorText(ErrorPaperEmpty));
+                }
+
+                AdjustColorModeSetting(colorMode);
+                AdjustDpiSetting(SnapDpi(scanDpi));
+
+                var image = (ImageFile)_scannerItem!.Transfer(WiaHelper.GetFormatId(extension));
+                var path = Path.Combine(filePath, $"scan_{DateTime.Now:yyyyMMddHHmmssfff}.{extension.ToString().ToLowerInvariant()}");
+                image.SaveFile(path);
+                _logger.LogInformation("Scanned to {path}", path);
+                return Result.Ok<string, string>(path);
+            }
+            catch (COMException ex)
+            {
+                _logger.LogError(ex, "Scan failed");
+                return Result.Failed<string, string>(WiaHelper.GetErrorText((uint)ex.ErrorCode));
+            }
+        }
 
         private void AdjustFeederSetting(ScannerFeederType feeder)
         {

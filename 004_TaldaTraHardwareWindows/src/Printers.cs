@@ -188,7 +188,7 @@ namespace TaldaTra.Hardware.Windows
 
         private void ZplLanTestPrint(LanLabelPrinter llp)
         {
-            Zebra.Sdk.Comm.TcpConnection connection = new Zebra.Sdk.Comm.TcpConnection("192.168.3.80", Zebra.Sdk.Comm.TcpConnection.DEFAULT_ZPL_TCP_PORT);
+            Zebra.Sdk.Comm.TcpConnection connection = new Zebra.Sdk.Comm.TcpConnection(llp.IpAddress, llp.Port);
 
             try
             {

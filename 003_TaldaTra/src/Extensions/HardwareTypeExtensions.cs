@@ -7,8 +7,8 @@ public static class HardwareTypeExtensions
     {
         return hardwareType switch
         {
-            HardwareType.ReceiptPrinter => "Receipt printer",
-            HardwareType.LabelPrinter => "Label printer",
+            HardwareType.PrinterReceipt => "Receipt printer",
+            HardwareType.PrinterLabel => "Label printer",
             HardwareType.FlatbedScanner => "Flatbed scanner",
             _ => string.Empty
         };

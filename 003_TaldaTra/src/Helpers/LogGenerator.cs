@@ -4,6 +4,8 @@ using System.IO.Compression;
 using System.Windows;
 
 using TaldaTra.Shared;
+using TaldaTra.Shared.Diagnostics;
+using TaldaTra.Shared.Utilities;
 
 namespace TaldaTra.Helpers
 {
@@ -29,6 +31,7 @@ namespace TaldaTra.Helpers
                 File.Copy(mainLogPath, Path.Combine(tempFolderPath, "main.log"), true);
                 File.Copy(settingsPath, Path.Combine(tempFolderPath, "settings.json"), true);
                 File.Copy(systemInfoPath, Path.Combine(tempFolderPath, "system_info.txt"), true);
+                DiagnosticsSupportBundleWriter.Write(Constants.PellenixApplicationDataPath, FileDiagnosticStateStore.DefaultDirectory, tempFolderPath);
 
                 // Prompt the user for a save location
                 var saveFileDialog = new Microsoft.Win32.SaveFileDialog

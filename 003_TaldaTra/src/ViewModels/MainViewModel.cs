@@ -106,6 +106,7 @@ namespace TaldaTra.ViewModels
             InitializeEventSubscriptions();
             InitializeViewSettings();
             InitializeHardwareServices();
+            _eventAggregator.GetEvent<SignIn>().Publish();
             OnRefreshDevices();
             _ = LoadUserDataAndSettings(); // Fire and forget
         }
@@ -571,6 +572,7 @@ namespace TaldaTra.ViewModels
         {
             _authService.Logout();
             _hardwareService.StopJobPolling();
+            _eventAggregator.GetEvent<SignOut>().Publish();
             _shellWindow.NavigateTo("/Views/Login.xaml");
         }
 

@@ -1,0 +1,45 @@
+using System;
+using System.Windows;
+using Prism.Events;
+using TaldaTra.Logic.Interfaces;
+using TaldaTra.Shared.EventArgs;
+
+namespace TaldaTra.Views.Shell
+{
+    public partial class ShellWindow : Window
+    {
+        private readonly IPopupDialogService _popupDialogService;
+
+        public ShellWindow(IPopupDialogService popupDialogService, IEventAggregator eventAggregator)
+        {
+            _popupDialogService = popupDialogService;
+            InitializeComponent();
+
+            // The job poller reports a lost connection, and its recovery, through ErrorEvent.
+            eventAggregator.GetEvent<ErrorEvent>().Subscribe(data => Dispatcher.Invoke(() =>
+            {
+                ErrorBanner.Text = data.Error;
+                ErrorBanner.Visibility = data.IsError ? Visibility.Visible : Visibility.Collapsed;
+            }));
+        }
+
+        /// <summary>
+        /// A pinned window stays on top of the others.
+        /// </summary>
+        public bool Pin
+        {
+            get => Topmost;
+            set => Topmost = value;
+        }
+
+        public void NavigateTo(string page)
+        {
+            ContentFrame.Navigate(new Uri(page, UriKind.Relative));
+        }
+
+        private void AddLanZebra_Click(object sender, RoutedEventArgs e)
+        {
+            _popupDialogService.ShowLanConfiguration();
+        }
+    }
+}
