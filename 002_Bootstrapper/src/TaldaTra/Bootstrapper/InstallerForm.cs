@@ -318,11 +318,11 @@ public class InstallerForm : Form
 
         if (!InstallerErrorReportWriter.TryWriteInstallerFailureReport(
                 exception,
-                source: "Installer.Install",
-                step: "InstallWorkflow",
-                installerVersion: installerVersion,
-                errorCode: "Installation failed: " + exception.Message,
-                extraMetadata: new Dictionary<string, object?>
+                operation: "Installer.Install",
+                phase: "InstallWorkflow",
+                appVersion: installerVersion,
+                message: "Installation failed: " + exception.Message,
+                tags: new Dictionary<string, object?>
                 {
                     ["installerVersion"] = installerVersion,
                     ["silentMode"] = _silentMode,
