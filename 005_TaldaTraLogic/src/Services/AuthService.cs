@@ -201,7 +201,7 @@ namespace TaldaTra.Logic.Services
                 while (_isTokenRefreshLoopActive)
                 {
                     var refreshStartIn = TimeSpan.FromMinutes(30); // Refresh the token 30 minutes before expiration
-                    var timeUntilExpiration = Tokens.GetExpirationTime() - DateTime.Now;
+                    var timeUntilExpiration = Tokens.GetExpirationTime() - DateTime.UtcNow;
 
                     if (timeUntilExpiration <= refreshStartIn)
                     {
