@@ -1,5 +1,4 @@
 using System;
-using System.IO;
 using System.Text.RegularExpressions;
 
 namespace TaldaTra.Bootstrapper;
@@ -45,7 +44,8 @@ internal static class UninstallCommandParser
             arguments = space < 0 ? string.Empty : text.Substring(space + 1).Trim();
         }
 
-        var fileName = Path.GetFileName(file);
+        // Registry paths use backslashes, which are not separators everywhere the installer runs.
+        var fileName = file.Substring(file.LastIndexOfAny(new[] { '\\', '/' }) + 1);
         if (!string.Equals(fileName, "msiexec.exe", StringComparison.OrdinalIgnoreCase) &&
             !string.Equals(fileName, "msiexec", StringComparison.OrdinalIgnoreCase))
         {
