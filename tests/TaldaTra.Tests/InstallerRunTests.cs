@@ -53,7 +53,7 @@ public class InstallerRunTests
     {
         Directory.CreateDirectory(Path.Combine(_home, "tmp"));
         Shared(Path.Combine(_home, "tmp"), UnixFileMode.OtherWrite | UnixFileMode.GroupWrite);
-        var start = new ProcessStartInfo(Environment.UserName == "root" ? "runuser" : "env") { RedirectStandardOutput = true };
+        var start = new ProcessStartInfo(Environment.UserName == "root" ? "runuser" : "env") { RedirectStandardOutput = true, WorkingDirectory = _home };
         if (Environment.UserName == "root")
         {
             foreach (var arg in new[] { "-u", "nobody", "--", "env" }) start.ArgumentList.Add(arg);
