@@ -137,4 +137,21 @@ public class InstallerRunTests
             process.Kill(entireProcessTree: true);
         }
     }
+
+    [Fact]
+    public void Command_line_arguments_are_quoted_for_the_Windows_parser_and_relaunch_flags_are_added_once()
+    {
+        var start = new ProcessStartInfo("csharp") { RedirectStandardOutput = true, WorkingDirectory = _home };
+        start.ArgumentList.Add("-r:" + Path.Combine(Programs.Value, "installer", "TaldaTra.Bootstrapper.exe"));
+        start.ArgumentList.Add("-e");
+        start.ArgumentList.Add(
+            "var form = typeof(TaldaTra.Bootstrapper.InstallerForm); var flags = System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static;" +
+            "foreach (var a in new[] { \"\", \"plain\", \"a b\", \"a\\\"b\", \"C:\\\\x y\\\\\" }) Console.WriteLine(form.GetMethod(\"QuoteCommandLineArgument\", flags).Invoke(null, new object[] { a }));" +
+            "Console.WriteLine(form.GetMethod(\"BuildPerUserRelaunchArgumentString\", flags).Invoke(null, new object[] { new[] { \"/silent\", \"/SKIPCLEANUP\", \"C:\\\\a b\" } }));");
+        using var process = Process.Start(start)!;
+        var output = process.StandardOutput.ReadToEnd().Split('\n', StringSplitOptions.RemoveEmptyEntries);
+        Assert.True(process.WaitForExit(60_000));
+
+        Assert.Equal(new[] { "\"\"", "plain", "\"a b\"", "\"a\\\"b\"", "\"C:\\x y\\\\\"", "/silent \"C:\\a b\" /skipcleanup /peruserrelaunch" }, output);
+    }
 }
