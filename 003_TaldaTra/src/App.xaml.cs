@@ -42,19 +42,19 @@ namespace TaldaTra
         protected override async void OnStartup(StartupEventArgs e)
         {
             base.OnStartup(e);
+            // A second instance leaves at once, before it could touch the running one's diagnostics.
+            _singleInstanceMutex = new Mutex(true, SingleInstanceMutexName, out var createdNew);
+            if (!createdNew)
+            {
+                Shutdown();
+                return;
+            }
+
             ConfigureLogging();
             var diagnosticsLogger = NLog.LogManager.GetLogger("TALDATRA.DIAGNOSTICS");
             _diagnostics = new DiagnosticSession(Guid.NewGuid(), AppVersion, line => diagnosticsLogger.Info(line),
                 new FileDiagnosticStateStore(FileDiagnosticStateStore.DefaultDirectory), () => DateTimeOffset.UtcNow,
                 () => TimeSpan.FromMilliseconds(Environment.TickCount64), DiagnosticResourceSample.FromCurrentProcess, Environment.ProcessId);
-
-            _singleInstanceMutex = new Mutex(true, SingleInstanceMutexName, out var createdNew);
-            if (!createdNew)
-            {
-                _diagnostics.RequestExit(ShutdownReason.DuplicateInstance, "single-instance");
-                Shutdown();
-                return;
-            }
 
             DispatcherUnhandledException += OnDispatcherUnhandledException;
             UpdateVerification.WriteStartupSentinel(AppVersion);
