@@ -15,9 +15,7 @@ namespace CredentialManagement
 
     public enum PersistanceType
     {
-        Session = 1,
-        LocalComputer = 2,
-        Enterprise = 3
+        LocalComputer = 2
     }
 
     public class Credential : IDisposable

@@ -26,8 +26,6 @@ namespace WIA
 
         public DeviceInfos(params DeviceInfo[] items) => _items = new List<DeviceInfo>(items);
 
-        public int Count => _items.Count;
-
         public IEnumerator GetEnumerator() => _items.GetEnumerator();
     }
 
@@ -58,8 +56,6 @@ namespace WIA
         private readonly List<Item> _items;
 
         public Items(params Item[] items) => _items = new List<Item>(items);
-
-        public int Count => _items.Count;
 
         // WIA collections are 1-based.
         public Item this[int index] => _items[index - 1];
@@ -118,7 +114,7 @@ namespace WIA
         }
     }
 
-    public class Properties : IEnumerable
+    public class Properties
     {
         private readonly Dictionary<object, Property> _items = new();
 
@@ -127,14 +123,10 @@ namespace WIA
             foreach (var (id, value) in items) _items[id] = new Property(value);
         }
 
-        public bool Exists(ref object index) => _items.ContainsKey(index);
-
         public Property get_Item(ref object index) =>
             _items.TryGetValue(index, out var property) ? property : throw new ArgumentException("No such property: " + index);
 
         public Property get_Item(object index) => get_Item(ref index);
-
-        public IEnumerator GetEnumerator() => _items.Values.GetEnumerator();
     }
 
     public class Property
