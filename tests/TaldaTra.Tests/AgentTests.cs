@@ -3,6 +3,7 @@ using TaldaTra.Logic.Models;
 using TaldaTra.Logic.Models.Devices;
 using TaldaTra.Logic.Services;
 using TaldaTra.Shared.EventArgs;
+using TaldaTra.ViewModels;
 using Xunit;
 
 namespace TaldaTra.Tests;
@@ -106,6 +107,27 @@ public class AgentTests
         Assert.Equal("EPSON-1", settings.ReceiptPrinter);
         var lan = await agent.Storage.GetLanPrintersAsync();
         Assert.Equal(new[] { "127.0.0.11:9101", "127.0.0.12:9102", "127.0.0.13:9103" }, lan.Select(p => $"{p.IpAddress}:{p.Port}"));
+    }
+
+    [Fact]
+    public async Task Lan_printer_dialog_keeps_each_row_at_its_position_with_a_blank_row_as_no_printer()
+    {
+        var agent = new Agent();
+        var (hardware, _, _, _) = Hardware(agent);
+        await agent.Storage.SaveLanPrinters(new List<LanLabelPrinter>
+        {
+            new("127.0.0.11", "9101"), new("127.0.0.12", "9102"), new("127.0.0.13", "9103")
+        });
+        var dialog = new LanConfigurationViewModel(NullLogger<LanConfigurationViewModel>.Instance, hardware, agent.Storage);
+        await Wait.Until(() => dialog.TinyIpAddress == "127.0.0.11");
+
+        dialog.TinyIpAddress = "";
+        dialog.SaveCommand.Execute(null);
+        await Wait.Until(() => agent.Storage.GetSettings().Result?.LanPrintersSettings is { TinyLabel: null, SmallLabel: not null });
+
+        var reopened = new LanConfigurationViewModel(NullLogger<LanConfigurationViewModel>.Instance, hardware, agent.Storage);
+        await Wait.Until(() => reopened.NormalIpAddress == "127.0.0.13");
+        Assert.Equal((null, "127.0.0.12", "9102"), (reopened.TinyIpAddress, reopened.SmallIpAddress, reopened.SmallPort));
     }
 
     private static (HardwareService Hardware, RecordingPrinters Printers, RecordingScannerService Scanners, RecordingSystem System) Hardware(Agent agent)

@@ -11,7 +11,7 @@ namespace TaldaTra.ViewModels
 {
     /// <summary>
     /// IP address and port of the tiny, small and normal LAN label printers, loaded from the
-    /// settings; Save keeps them in that order.
+    /// settings; Save keeps each at its position, a blank row as an empty slot.
     /// </summary>
     public class LanConfigurationViewModel : ViewModelBase
     {
@@ -87,14 +87,14 @@ namespace TaldaTra.ViewModels
 
         private void Save()
         {
-            // The storage maps the list by position: tiny, small, normal.
+            // The storage maps the list by position: tiny, small, normal. A blank or invalid row
+            // keeps its position as an empty slot.
             var printers = new List<LanLabelPrinter>();
             foreach (var (ipAddress, port) in new[] { (TinyIpAddress, TinyPort), (SmallIpAddress, SmallPort), (NormalIpAddress, NormalPort) })
             {
-                if (string.IsNullOrWhiteSpace(ipAddress) || !int.TryParse(port, out _))
-                    break;
-
-                printers.Add(new LanLabelPrinter(ipAddress, port));
+                printers.Add(string.IsNullOrWhiteSpace(ipAddress) || !int.TryParse(port, out _)
+                    ? null
+                    : new LanLabelPrinter(ipAddress, port));
             }
 
             _hardwareService.SetLanLabelPrinters(printers);

@@ -24,12 +24,13 @@ namespace TaldaTra.Views.Shell
         }
 
         /// <summary>
-        /// A pinned window stays on top of the others.
+        /// A pinned window stays on top of the others. The scan job reads and sets it from the
+        /// job-polling thread, so it goes through the window's dispatcher.
         /// </summary>
         public bool Pin
         {
-            get => Topmost;
-            set => Topmost = value;
+            get => Dispatcher.Invoke(() => Topmost);
+            set => Dispatcher.Invoke(() => Topmost = value);
         }
 
         public void NavigateTo(string page)
