@@ -11,7 +11,6 @@ namespace TaldaTra.Hardware.Windows.Helpers
     {
         public const int DPS_DOCUMENT_HANDLING_STATUS = 3087;
         public const int DPS_DOCUMENT_HANDLING_SELECT = 3088;
-        public const int IPS_CUR_INTENT = 6146;
         public const int IPS_XRES = 6147;
         public const int IPS_YRES = 6148;
     }
