@@ -58,7 +58,7 @@ public class DiagnosticsTests
     }
 
     [Fact]
-    public void Repeated_events_are_dropped_for_thirty_seconds_and_lines_stop_at_the_daily_budget()
+    public void Repeated_events_are_dropped_for_thirty_seconds_and_lines_stop_at_the_daily_budget_that_a_restart_keeps()
     {
         using var session = Start();
         for (var i = 0; i < 2; i++)
@@ -74,6 +74,13 @@ public class DiagnosticsTests
             _uptime += TimeSpan.FromSeconds(31);
             session.CancelExit(session.RequestExit(TaldaTra.Shared.Diagnostics.ShutdownReason.WindowClose, "shell"));
             Assert.True(session.Flush(TimeSpan.FromSeconds(5)));
+        }
+
+        Assert.Equal(192, Events().Count);
+
+        using (var nextRun = Start())
+        {
+            Assert.True(nextRun.Flush(TimeSpan.FromSeconds(5)));
         }
 
         Assert.Equal(192, Events().Count);

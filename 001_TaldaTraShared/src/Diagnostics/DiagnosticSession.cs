@@ -213,11 +213,13 @@ internal sealed class DiagnosticSession : IDisposable
         while (true)
         {
             _wake.WaitOne();
+            bool disposed;
+            lock (_gate) { disposed = _disposed; }
             // Any failure is swallowed so the writer thread survives; the generation is still
             // published in WritePending's finally.
             try { WritePending(); } catch { }
             // One final pass runs after Dispose sets the wake event, then the loop exits.
-            lock (_gate) { if (_disposed) { break; } }
+            if (disposed) { break; }
         }
     }
 
@@ -269,11 +271,12 @@ internal sealed class DiagnosticSession : IDisposable
             _ownsState = owned;
             if (_ownsState)
             {
-                var resetBudget = _utcNow() - current.BudgetStartedUtc >= TimeSpan.FromDays(1);
-                _budgetStartedUtc = resetBudget ? _utcNow() : current.BudgetStartedUtc;
+                var persisted = previous ?? current;
+                var resetBudget = _utcNow() - persisted.BudgetStartedUtc >= TimeSpan.FromDays(1);
+                _budgetStartedUtc = resetBudget ? _utcNow() : persisted.BudgetStartedUtc;
                 // Daily caps: 480 lines total and 192 non-sample lines.
-                _budgetCount = Math.Min(480, _budgetCount + (resetBudget ? 0 : current.BudgetCount));
-                _lifecycleCount = Math.Min(192, _lifecycleCount + (resetBudget ? 0 : current.LifecycleCount));
+                _budgetCount = Math.Min(480, _budgetCount + (resetBudget ? 0 : persisted.BudgetCount));
+                _lifecycleCount = Math.Min(192, _lifecycleCount + (resetBudget ? 0 : persisted.LifecycleCount));
                 // The previous run is reported once, and only when the store returned a different
                 // run's state.
                 if (!_previousReported && previous != null && previous.RunId != current.RunId)
@@ -406,6 +409,9 @@ internal sealed class DiagnosticSession : IDisposable
             var remaining = timeout - stopwatch.Elapsed;
             if (remaining <= TimeSpan.Zero || !_progress.WaitOne(remaining)) { return false; }
         }
+        // The auto-reset event releases one waiter at a time, so each one that leaves wakes the
+        // next.
+        _progress.Set();
         return true;
     }
 

@@ -57,7 +57,7 @@ public static partial class MachineIdentifier
 
         // Setting the version and variant bits makes the result parse as a well-formed RFC 4122
         // GUID.
-        uuidBytes[6] = (byte)((uuidBytes[6] & 0x0F) | 0x40);  // Version 4
+        uuidBytes[7] = (byte)((uuidBytes[7] & 0x0F) | 0x40);  // Version 4 (Guid keeps bytes 6-7 little-endian)
         uuidBytes[8] = (byte)((uuidBytes[8] & 0x3F) | 0x80);  // Variant
 
         var guid = new Guid(uuidBytes);
