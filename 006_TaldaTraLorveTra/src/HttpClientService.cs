@@ -182,7 +182,7 @@ internal class HttpClientService
 
         using var httpClient = result.Value;
 
-        httpClient.DefaultRequestHeaders.Add($"Authorization", $"{_authService.Tokens.AccessToken}");
+        httpClient.DefaultRequestHeaders.Add($"Authorization", $"Bearer {_authService.Tokens.AccessToken}");
 
         try
         {

@@ -114,8 +114,6 @@ public class LorveTraClient : ILorveTraClient
             
             var resultDto = await _httpClientService.PostApiCall<CreateDeviceResponseDto>("util/location/create", newLocation);
 
-            await _httpClientService.PostApiCall<LocationResponseDto>("util/location/create", newLocation);
-
             return resultDto.IsOk ? Result<string, string>.Ok("Create a new location successful") : Result<string, string>.Failed(resultDto.Error.Type);
         }
         catch (Exception ex)
@@ -184,7 +182,7 @@ public class LorveTraClient : ILorveTraClient
                 multiContent.Add(new StringContent(fileDescription), "fileDescription");
                 multiContent.Add(new StringContent(uploadType), "uploadType");
                 multiContent.Add(new StringContent(typeId), "typeId");
-                multiContent.Add(new StringContent(fileDescription), "detailName");
+                multiContent.Add(new StringContent(detailName), "detailName");
 
                 var apiResult = await _httpClientService.PostApiCall<ImageUploadResponseDto>(path, multiContent, "SellPellenix");
 
@@ -213,7 +211,7 @@ public class LorveTraClient : ILorveTraClient
         }
         catch (Exception ex)
         {
-            _logger.LogError("Healthcheck Failed.", ex);
+            _logger.LogError(ex, "Healthcheck Failed.");
             return false;
         }
     }

@@ -42,12 +42,14 @@ public class AgentTests
     }
 
     [Fact]
-    public async Task Access_token_is_refreshed_before_it_expires()
+    public async Task Access_token_is_refreshed_before_it_expires_also_after_signing_out_and_in_again()
     {
+        var agent = new Agent();
+        Assert.True((await agent.Auth.Login(ServerFixture.Email, ServerFixture.Password, false)).IsOk);
+        await agent.Auth.Logout();
         _server.State.AccessTokenLifetimeSeconds = 1802;
         try
         {
-            var agent = new Agent();
             var first = (await agent.Auth.Login(ServerFixture.Email, ServerFixture.Password, false)).Value!.AccessToken;
             await Wait.Until(() => agent.Auth.Tokens.AccessToken != first, 20);
             Assert.False(agent.Auth.Tokens.IsExpired());
@@ -72,6 +74,9 @@ public class AgentTests
         Assert.True((await agent.Client.UpdateLocation(store, update)).IsOk);
         var readBack = (await agent.Client.GetAllLocations(store)).Value!.Single(l => l.Id == location.Id);
         Assert.Equal("2.6.0", readBack.LastHwaVersion);
+
+        Assert.True((await ((TaldaTra.LorveTra.LorveTraClient)agent.Client).CreateANewLocation("Kiosk", "2.6.0")).IsOk);
+        Assert.Single((await agent.Client.GetAllLocations(store)).Value!, l => l.Name == "Kiosk");
     }
 
     [Fact]
@@ -141,11 +146,11 @@ public class AgentTests
     }
 
     [Fact]
-    public async Task Queued_jobs_reach_the_selected_printers_and_scanner_and_the_scan_is_uploaded()
+    public async Task Queued_jobs_reach_the_selected_printers_and_scanner_and_the_scan_is_uploaded_unknown_jobs_skipped_and_a_refused_upload_shown()
     {
         var agent = new Agent();
         var (store, location) = await agent.SignInAndSelect(locationName: "BackOffice");
-        var (hardware, printers, scanners, _) = Hardware(agent);
+        var (hardware, printers, scanners, system) = Hardware(agent);
         hardware.SetSelectedReceiptPrinter(printers.ReceiptPrinters[0]);
         hardware.SetSelectedLabelPrinter(printers.LabelPrinters[0]);
         hardware.SetSelectedFlatbedScanner(scanners.Scanner);
@@ -160,11 +165,20 @@ public class AgentTests
         await hardware.CheckNextActionDevice();
         await Wait.Until(() => _server.Uploads("alpha").Result.Any(u => u.TypeId == "42"));
         var upload = (await _server.Uploads("alpha")).Single(u => u.TypeId == "42");
-        Assert.Equal(("ORDER", 4), (upload.UploadType, upload.Size));
+        Assert.Equal(("ORDER", 4, "invoice.png", "Invoice"), (upload.UploadType, upload.Size, upload.FileDescription, upload.DetailName));
         Assert.Equal(300, scanners.Scanner.LastDpi);
+        await Wait.Until(() => { lock (system.Toasts) return system.Toasts.Contains("info:Document was uploaded successfully"); });
 
+        await _server.Queue("alpha", location.Name!, "PRINT_LASER", new { printContent = "x" });
+        await hardware.CheckNextActionDevice();
         await hardware.CheckNextActionDevice();
         Assert.Equal(2, printers.Printed.Count);
+
+        scanners.Scanner.OnScan = agent.Auth.ClearTokens;
+        await _server.Queue("alpha", location.Name!, "PAGE_SCAN", new { type = "ORDER", typeID = "43", detailText = "Receipt", detailName = "receipt.png" });
+        await hardware.CheckNextActionDevice();
+        await Wait.Until(() => { lock (system.Toasts) return system.Toasts.Any(t => t.StartsWith("error:")); });
+        Assert.Single(system.Toasts, "info:Document was uploaded successfully");
     }
 
     [Fact]
@@ -216,28 +230,33 @@ public class AgentTests
     }
 
     [Fact]
-    public async Task Update_is_found_after_sign_in_downloaded_and_installed_on_request()
+    public async Task Update_is_found_after_sign_in_downloaded_and_installed_on_request_and_a_failed_check_is_made_again_at_the_next_sign_in()
     {
         var agent = new Agent();
         var system = new RecordingSystem();
         var updates = new UpdateService(NullLogger<UpdateService>.Instance, system, system, system, agent.Events, system, system);
-        Assert.Equal(new Version(2, 7, 0, 0), (await updates.AskForNewVersion()).Value);
-
-        agent.Events.GetEvent<SignIn>().Publish();
-        await Wait.Until(() => { lock (system.Toasts) return system.Toasts.Contains("update"); });
-        agent.Events.GetEvent<Update>().Publish();
-        await Wait.Until(() => { lock (system.Installed) return system.Installed.Count == 1; });
-        Assert.StartsWith("Stand-in update package", File.ReadAllText(system.Installed[0]));
-        agent.Events.GetEvent<SignOut>().Publish();
-
         _server.State.LatestVersion = "2.7";
         try
         {
             Assert.Equal("Version should be in major.minor.build.revision format", (await updates.AskForNewVersion()).Error);
+            agent.Events.GetEvent<SignIn>().Publish();
+            await Wait.Until(() => { lock (system.Toasts) return system.Toasts.Any(t => t.StartsWith("info:Could not check")); });
         }
         finally
         {
             _server.State.LatestVersion = "2.7.0.0";
         }
+
+        Assert.Equal(new Version(2, 7, 0, 0), (await updates.AskForNewVersion()).Value);
+        // Signs in again until the failed check's loop has ended and a new one starts.
+        await Wait.Until(() =>
+        {
+            agent.Events.GetEvent<SignIn>().Publish();
+            lock (system.Toasts) return system.Toasts.Contains("update");
+        });
+        agent.Events.GetEvent<Update>().Publish();
+        await Wait.Until(() => { lock (system.Installed) return system.Installed.Count == 1; });
+        Assert.StartsWith("Stand-in update package", File.ReadAllText(system.Installed[0]));
+        agent.Events.GetEvent<SignOut>().Publish();
     }
 }

@@ -39,11 +39,13 @@ public sealed class RecordingScanner : IFlatbedScanner
     public bool IsPrimary { get; set; }
     public string? Error { get; set; }
     public int LastDpi { get; private set; }
+    public Action? OnScan { get; set; }
 
     public Result<string, string> ScanToFile(string filePath, ImageExtension extension = ImageExtension.Png, int scanDpi = 200,
         ScannerColorMode colorMode = ScannerColorMode.Color, ScannerFeederType feederType = ScannerFeederType.Adf)
     {
         LastDpi = scanDpi;
+        OnScan?.Invoke();
         if (Error is not null) return Result.Failed<string, string>(Error);
         var path = Path.Combine(filePath, $"scan-{Guid.NewGuid():N}.png");
         File.WriteAllBytes(path, new byte[] { 0x89, 0x50, 0x4E, 0x47 });

@@ -16,6 +16,7 @@ namespace TaldaTra.Logic.Services
         private readonly ILorveTraClient _lorveTraClient;
 
         private bool _isTokenRefreshLoopActive;
+        private int _tokenRefreshLoopGeneration;
 
         public AuthService(ILogger<AuthService> logger, ILorveTraClientFactory lorveTraClientFactory)
         {
@@ -78,6 +79,7 @@ namespace TaldaTra.Logic.Services
             catch (Exception ex)
             {
                 _logger.LogError(ex.ToString());
+                ClearTokens();
                 return Result.Failed<PellenixTokens, ErrorResponse>(new ErrorResponse(ex.Message));
             }
         }
@@ -121,6 +123,9 @@ namespace TaldaTra.Logic.Services
 
         public async Task Logout()
         {
+            // A new generation ends the running refresh loop, so a later login starts its own.
+            _isTokenRefreshLoopActive = false;
+            _tokenRefreshLoopGeneration++;
             ClearTokens();
             DeleteCredentials();
         }
@@ -195,39 +200,54 @@ namespace TaldaTra.Logic.Services
             }
 
             _isTokenRefreshLoopActive = true; // Set the flag to true to indicate the loop is about to start.
+            var generation = _tokenRefreshLoopGeneration;
 
-            await Task.Run(async () =>
+            try
             {
-                while (_isTokenRefreshLoopActive)
+                await Task.Run(async () =>
                 {
-                    var refreshStartIn = TimeSpan.FromMinutes(30); // Refresh the token 30 minutes before expiration
-                    var timeUntilExpiration = Tokens.GetExpirationTime() - DateTime.UtcNow;
-
-                    if (timeUntilExpiration <= refreshStartIn)
+                    while (_isTokenRefreshLoopActive && generation == _tokenRefreshLoopGeneration)
                     {
-                        _logger.LogInformation($"Token is close to expiration or has expired. Attempting to refresh.");
-                        var refreshResult = await _lorveTraClient.RefreshToken(Tokens.AccessToken, Tokens.RefreshToken);
-                        if (refreshResult.IsOk)
+                        var refreshStartIn = TimeSpan.FromMinutes(30); // Refresh the token 30 minutes before expiration
+                        var timeUntilExpiration = Tokens.GetExpirationTime() - DateTime.UtcNow;
+
+                        if (timeUntilExpiration <= refreshStartIn)
                         {
-                            Tokens = refreshResult.Value!; // Update the Tokens with the new tokens
-                            _logger.LogInformation("Token refreshed successfully.");
-                            continue; // Immediately check again if the new token is valid, handles extreme edge cases
+                            _logger.LogInformation($"Token is close to expiration or has expired. Attempting to refresh.");
+                            var refreshResult = await _lorveTraClient.RefreshToken(Tokens.AccessToken, Tokens.RefreshToken);
+                            if (generation != _tokenRefreshLoopGeneration)
+                            {
+                                break; // Logged out while refreshing: the new tokens are not kept
+                            }
+
+                            if (refreshResult.IsOk)
+                            {
+                                Tokens = refreshResult.Value!; // Update the Tokens with the new tokens
+                                _logger.LogInformation("Token refreshed successfully.");
+                                continue; // Immediately check again if the new token is valid, handles extreme edge cases
+                            }
+                            else
+                            {
+                                _logger.LogError("Failed to refresh token.");
+                                _isTokenRefreshLoopActive = false;
+                                break; // Exit the loop if the token cannot be refreshed
+                            }
                         }
                         else
                         {
-                            _logger.LogError("Failed to refresh token.");
-                            _isTokenRefreshLoopActive = false;
-                            break; // Exit the loop if the token cannot be refreshed
+                            var delay = timeUntilExpiration - refreshStartIn;
+                            _logger.LogInformation($"Token valid. Refreshing in {delay.TotalMinutes} minutes.");
+                            await Task.Delay(delay);
                         }
                     }
-                    else
-                    {
-                        var delay = timeUntilExpiration - refreshStartIn;
-                        _logger.LogInformation($"Token valid. Refreshing in {delay.TotalMinutes} minutes.");
-                        await Task.Delay(delay);
-                    }
-                }
-            });
+                });
+            }
+            catch (Exception ex)
+            {
+                _logger.LogError(ex, "Token refresh failed.");
+                if (generation == _tokenRefreshLoopGeneration)
+                    _isTokenRefreshLoopActive = false;
+            }
         }
 
         #endregion Refresh Token Methods

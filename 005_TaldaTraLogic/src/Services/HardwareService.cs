@@ -33,6 +33,8 @@ public class HardwareService : IHardwareService
     private List<PellenixDevice>? _pellenixCurrentDevices;
     private Boolean _isJobPollingActive;
     private Boolean _isDevicePollingActive;
+    private int _jobPollingGeneration;
+    private int _devicePollingGeneration;
 
     private readonly Dictionary<HardwareType, string> _externalHardwareTypeName = new()
     {
@@ -76,6 +78,9 @@ public class HardwareService : IHardwareService
     public async Task<Result<string, string>> FlatbedScannerTest(IFlatbedScanner? scanner)
     {
         _logger.LogInformation("Flatbed scanner test process");
+
+        if (scanner == null)
+            return Result.Failed<string, string>(PellenixResource.ScanUnsuccessful + '\n' + "No scanner selected.");
 
         var result = await Task.Run(() =>
             scanner.ScanToFile(Constants.TempPath, ImageExtension.Png, 200, ScannerColorMode.Color, ScannerFeederType.Adf));
@@ -150,7 +155,7 @@ public class HardwareService : IHardwareService
 
     public void SaveSelectedHardware(IDevice? device, LabelSize? labelSize)
     {
-        _logger.LogInformation("Saving selected hardware: " + device.Name);
+        _logger.LogInformation("Saving selected hardware: " + device?.Name);
 
         SaveSelectedHardwareToSettings();
     }
@@ -176,7 +181,13 @@ public class HardwareService : IHardwareService
         var actions = GetActionsByType(nextAction.Payload.ToString());
 
         _logger.LogInformation("Action " + nextAction.ActionType);
-        actions[nextAction.ActionType]();
+        if (!actions.TryGetValue(nextAction.ActionType, out var action))
+        {
+            _logger.LogWarning("Unknown action " + nextAction.ActionType);
+            return;
+        }
+
+        action();
     }
 
 
@@ -302,13 +313,17 @@ public class HardwareService : IHardwareService
                 pageScanAction.DetailText
             );
 
-            if (uploadResult.IsOk)
-                _logger.LogInformation(uploadResult.ToString());
+            if (uploadResult.IsError)
+            {
+                _logger.LogError(uploadResult.Error);
+                _toastNotificationService.ShowError("Scan document unsuccessful", uploadResult.Error, 5);
+            }
             else
-                _logger.LogInformation(uploadResult.Error);
-
-            _logger.LogInformation("Upload complete.");
-            _toastNotificationService.ShowInfo("Scan Result", "Document was uploaded successfully", 5);
+            {
+                _logger.LogInformation(uploadResult.ToString());
+                _logger.LogInformation("Upload complete.");
+                _toastNotificationService.ShowInfo("Scan Result", "Document was uploaded successfully", 5);
+            }
         }
         catch (Exception ex)
         {
@@ -354,7 +369,9 @@ public class HardwareService : IHardwareService
 
     public void StopJobPolling()
     {
+        // A new generation ends the running loop even if polling starts again before it wakes.
         _isJobPollingActive = false;
+        _jobPollingGeneration++;
     }
 
     public async void StartJobPolling()
@@ -363,9 +380,10 @@ public class HardwareService : IHardwareService
             return;
 
         _isJobPollingActive = true;
+        var generation = _jobPollingGeneration;
         await Task.Run(async () =>
         {
-            while (_isJobPollingActive)
+            while (_isJobPollingActive && generation == _jobPollingGeneration)
             {
                 await Task.Delay(TimeSpan.FromSeconds(1.5));
                 await CheckNextActionDevice();
@@ -390,6 +408,7 @@ public class HardwareService : IHardwareService
     public void StopDevicePolling()
     {
         _isDevicePollingActive = false;
+        _devicePollingGeneration++;
     }
 
     public async void StartDevicePolling()
@@ -398,9 +417,10 @@ public class HardwareService : IHardwareService
             return;
 
         _isDevicePollingActive = true;
+        var generation = _devicePollingGeneration;
         await Task.Run(async () =>
         {
-            while (_isDevicePollingActive)
+            while (_isDevicePollingActive && generation == _devicePollingGeneration)
             {
                 await Task.Delay(TimeSpan.FromSeconds(1));
                 await UpdateDevicesLists();

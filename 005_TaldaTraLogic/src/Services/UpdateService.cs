@@ -50,7 +50,7 @@ public class UpdateService : IUpdateService
         _staDispacher = staDispacher;
         _systemUpdater = systemUpdater;
         _installersDir = Path.Combine(Constants.PellenixApplicationDataPath, "Installers");
-        Version = string.Empty;
+        Version = GetCurrentVersion();
         NewVersionWaittingToInstallPath = string.Empty;
 
         _logger.LogInformation("Current version " + GetCurrentVersion() + ".");
@@ -250,6 +250,8 @@ public class UpdateService : IUpdateService
                 await Task.Delay(TimeSpan.FromMinutes(60));
             }
         });
+        // The loop has ended, so the next sign-in starts it again.
+        _isVersionWatcherLoopActive = false;
     }
     
     private void DeleteOldInstallersFiles()
