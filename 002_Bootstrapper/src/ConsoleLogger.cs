@@ -17,8 +17,15 @@ public class ConsoleLogger : ILogger
     public void LogError(Exception ex, string message, params object[] args)
     {
         // The exception text goes in as an argument, so any braces in it are never read as format
-        // placeholders.
-        WriteDiagnosticMessage("ERROR", "{0}: {1}", string.Format(message, args), ex.Message);
+        // placeholders. The message is formatted inside the protective try as well.
+        try
+        {
+            WriteDiagnosticMessage("ERROR", "{0}: {1}", string.Format(message, args), ex.Message);
+        }
+        catch
+        {
+            // Any logging exception should be ignored.
+        }
     }
 
     static void WriteDiagnosticMessage(string level, string message, params object[] args)

@@ -49,7 +49,7 @@ public class InstallerRunTests
         return target;
     }
 
-    private Process StartInstaller()
+    private Process StartInstaller(bool silent = true)
     {
         Directory.CreateDirectory(Path.Combine(_home, "tmp"));
         Shared(Path.Combine(_home, "tmp"), UnixFileMode.OtherWrite | UnixFileMode.GroupWrite);
@@ -63,11 +63,13 @@ public class InstallerRunTests
         {
             "HOME=" + _home, "TMPDIR=" + Path.Combine(_home, "tmp"), "XDG_DATA_HOME=" + DataHome, "MONO_IOMAP=all",
             "PATH=" + Path.Combine(Programs.Value, "msiexec") + ":/usr/local/bin:/usr/bin:/bin",
-            "xvfb-run", "-a", "mono", Path.Combine(Programs.Value, "installer", "TaldaTra.Bootstrapper.exe"), "/silent"
+            "xvfb-run", "-a", "mono", Path.Combine(Programs.Value, "installer", "TaldaTra.Bootstrapper.exe")
         })
         {
             start.ArgumentList.Add(arg);
         }
+
+        if (silent) start.ArgumentList.Add("/silent");
 
         return Process.Start(start)!;
     }
@@ -108,14 +110,16 @@ public class InstallerRunTests
         Assert.True(File.Exists(Path.Combine(InstallDirectory, "TaldaTra.exe")));
     }
 
-    [Fact]
-    public void Failed_package_install_queues_an_error_report()
+    [Theory]
+    [InlineData(false)]
+    [InlineData(true)]
+    public void Failed_package_install_queues_an_error_report_and_only_an_interactive_run_shows_it(bool silent)
     {
         Directory.CreateDirectory(DataHome);
         Shared(DataHome, UnixFileMode.OtherWrite | UnixFileMode.GroupWrite);
         File.WriteAllText(Path.Combine(DataHome, "Pellenix"), "a file where the install folder should go");
 
-        using var process = StartInstaller();
+        using var process = StartInstaller(silent);
         var queue = Path.Combine(DataHome, "TaldaTra", "ErrorReports", "queue");
         try
         {
@@ -130,7 +134,8 @@ public class InstallerRunTests
             Assert.Equal("Installation failed: Installation failed: MSI installation failed with exit code: " + (1603 & 0xFF),
                 report.RootElement.GetProperty("message").GetString());
             Assert.Equal("2.6.0.0", report.RootElement.GetProperty("appVersion").GetString());
-            Assert.False(process.HasExited, "The failure message box should be waiting for the user.");
+            // An interactive run waits at the failure message box; a silent one closes by itself.
+            Assert.Equal(silent, process.WaitForExit(silent ? 30_000 : 2_000));
         }
         finally
         {

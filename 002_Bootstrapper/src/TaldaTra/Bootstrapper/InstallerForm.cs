@@ -303,7 +303,10 @@ public class InstallerForm : Form
         catch (Exception ex)
         {
             WriteInstallerFailureReport(ex);
-            MessageBox.Show($"Installation failed: {ex.Message}", "Installation Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
+            if (!_silentMode)
+            {
+                MessageBox.Show($"Installation failed: {ex.Message}", "Installation Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
+            }
             Close();
         }
     }
@@ -842,14 +845,15 @@ public class InstallerForm : Form
 
     /// <summary>
     /// Succeeds once the elevation policy no longer asks for elevation. Registrations left behind
-    /// that the policy ignores therefore do not block success.
+    /// that the policy ignores therefore do not block success. Each pass waits for the whole
+    /// registry scan, so a slow scan is never read as an empty registry.
     /// </summary>
     private async Task<bool> WaitForMachineWideCleanupAsync(TimeSpan timeout)
     {
         var deadline = DateTime.UtcNow + timeout;
         while (true)
         {
-            var currentInstalls = await FindExistingPellenixHardwareAgentWithTimeoutAsync(ExistingInstallDetectionTimeout);
+            var currentInstalls = await Task.Run(FindExistingPellenixHardwareAgent);
             var matchingInstalls = currentInstalls;
 
             var machineWideRequirementRemains = RequiresElevationForInstallOrUpdate(matchingInstalls);
