@@ -27,14 +27,19 @@ namespace TaldaTra.Helpers
                 Persist = (uint)NativeMethods.CRED_PERSIST.LOCAL_MACHINE
             };
 
-            if (!_credentialStore.CredWrite(ref credential, 0))
+            try
             {
-                throw new Exception("Failed to save credentials.");
+                if (!_credentialStore.CredWrite(ref credential, 0))
+                {
+                    throw new Exception("Failed to save credentials.");
+                }
             }
-
-            Marshal.FreeCoTaskMem(credential.TargetName);
-            Marshal.FreeCoTaskMem(credential.UserName);
-            Marshal.FreeCoTaskMem(credential.CredentialBlob);
+            finally
+            {
+                Marshal.FreeCoTaskMem(credential.TargetName);
+                Marshal.FreeCoTaskMem(credential.UserName);
+                Marshal.FreeCoTaskMem(credential.CredentialBlob);
+            }
         }
 
         public (string username, string password) GetCredentials(string applicationName)

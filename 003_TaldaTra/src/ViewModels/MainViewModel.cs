@@ -659,11 +659,20 @@ namespace TaldaTra.ViewModels
             }
             IsScanInProgress = true;
             _eventAggregator.GetEvent<ScanStarted>().Publish();
-            var result = await _hardwareService.FlatbedScannerTest(SelectedFlatbedScanner);
-            if (result.IsOk)
+            try
             {
-                _eventAggregator.GetEvent<ScanStopped>().Publish();
+                var result = await _hardwareService.FlatbedScannerTest(SelectedFlatbedScanner);
+                if (result.IsError)
+                {
+                    _logger.LogWarning(result.Error);
+                }
             }
+            catch (Exception ex)
+            {
+                _logger.LogError(ex, "Test scan failed");
+            }
+            // Polling, pin and status come back whether the scan worked or not.
+            _eventAggregator.GetEvent<ScanStopped>().Publish();
             IsScanInProgress = false;
             FlatbedScannerControlEnabled = StoreControlEnabled;
         }
@@ -701,6 +710,7 @@ namespace TaldaTra.ViewModels
             if (locations is null)
             {
                 Locations = new ObservableCollection<PellenixLocation>([]);
+                _eventAggregator.GetEvent<StatusChanged>().Publish(new ValueTuple<string, bool>("Store is offline", false));
             }
             else
             {
@@ -708,7 +718,8 @@ namespace TaldaTra.ViewModels
                 var settings = await _storage.GetSettings();
                 SelectedLocation = Locations.FirstOrDefault(x => x?.Id == settings?.Location);
             }
-            PrintLocationControlEnabled = true;
+            // Unlocked fields and a selected store, as when the store was picked.
+            PrintLocationControlEnabled = StoreControlEnabled && SelectedStore is not null;
         }
 
         private void UpdateStatusMessage(string message)
