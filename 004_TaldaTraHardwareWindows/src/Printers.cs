@@ -77,12 +77,13 @@ namespace TaldaTra.Hardware.Windows
 
         private async Task InitAvailablePrintersAsync()
         {
-            ManagementObjectSearcher searcher =
+            using ManagementObjectSearcher searcher =
                 new ManagementObjectSearcher("SELECT * from Win32_Printer");
+            using var printersFound = searcher.Get();
 
             List<ReceiptPrinter> allPrinters = new List<ReceiptPrinter>();
 
-            foreach (var printer in searcher.Get())
+            foreach (var printer in printersFound)
             {
                 var id = printer.GetPropertyValue("DeviceID") as string;
                 var name = printer.GetPropertyValue("Name") as string;

@@ -28,7 +28,7 @@ namespace TaldaTra.Hardware.Windows
 
             try
             {
-                var process = new Process()
+                using var process = new Process()
                 {
                     StartInfo = new ProcessStartInfo()
                     {

@@ -76,10 +76,14 @@ namespace TaldaTra.Hardware.Windows.Helpers
 
             await Task.Delay(200);
 
-            // NavigateToString returns before the page has rendered; the 200 ms pause that follows
-            // gives the content time to load before it is exported.
+            // NavigateToString returns before the page has rendered, so the export waits for the
+            // navigation, images included, to complete.
+            var navigated = new TaskCompletionSource<bool>();
+            void OnNavigationCompleted(object sender, Microsoft.Web.WebView2.Core.CoreWebView2NavigationCompletedEventArgs e) => navigated.TrySetResult(e.IsSuccess);
+            this.WebView.NavigationCompleted += OnNavigationCompleted;
             this.WebView.NavigateToString(ReplaceSpacesWithPlusInBase64Images(contentHtml));
-            await Task.Delay(200);
+            await navigated.Task;
+            this.WebView.NavigationCompleted -= OnNavigationCompleted;
 
             // The name follows the receipt_*.pdf pattern, which DeleteOldRecipts uses to remove
             // this file, together with earlier receipts, once printing is done.
@@ -120,7 +124,8 @@ namespace TaldaTra.Hardware.Windows.Helpers
 
         private Microsoft.Web.WebView2.Core.CoreWebView2PrintSettings CreatePrintSettings(string printName)
         {
-            var printQueue = new System.Printing.LocalPrintServer().GetPrintQueue(printName);
+            using var printServer = new System.Printing.LocalPrintServer();
+            using var printQueue = printServer.GetPrintQueue(printName);
             // PageMediaSize gives width and height in 1/96-inch units, while WebView2 page sizes
             // are in inches, so an 80 mm roll 302.36 units wide becomes 3.15 inches. The margins
             // are zeroed so the receipt uses the whole page.
@@ -131,8 +136,12 @@ namespace TaldaTra.Hardware.Windows.Helpers
             printSettings.MarginLeft = 0;
             printSettings.MarginTop = 0;
             printSettings.MarginBottom = 0;
-            printSettings.PageWidth = ConvertPixelToInch(defaultPrintSettings.Width);
-            printSettings.PageHeight = ConvertPixelToInch(defaultPrintSettings.Height);
+            // A size the ticket leaves out, such as a roll's height, keeps WebView2's default: a
+            // zero page size is refused.
+            if (defaultPrintSettings.Width != null)
+                printSettings.PageWidth = ConvertPixelToInch(defaultPrintSettings.Width);
+            if (defaultPrintSettings.Height != null)
+                printSettings.PageHeight = ConvertPixelToInch(defaultPrintSettings.Height);
 
             return printSettings;
         }

@@ -68,6 +68,7 @@ namespace TaldaTra.Hardware.Windows.ReceiptPrintouts
 
         public void PrintPageURL(string url)
         {
+            TempFileName = null;
             PrintPageURL(url, false);
         }
 
@@ -89,7 +90,6 @@ namespace TaldaTra.Hardware.Windows.ReceiptPrintouts
         /// <param name="url">URL of object to print</param>
         public void PrintPageURL(string url, bool popDrawer, string popCode = "")
         {
-            TempFileName = null;
             runBrowserThread(new Uri(url));
             // The drawer code is sent to the printer as a raw string only when popDrawer is true
             // and popCode is non-empty.
@@ -151,6 +151,8 @@ namespace TaldaTra.Hardware.Windows.ReceiptPrintouts
             {
                 //release temporary browser
                 control?.Dispose();
+                // Ends the message loop that runBrowserThread started, so the thread finishes.
+                System.Windows.Forms.Application.ExitThread();
             }
         }
 
@@ -160,8 +162,9 @@ namespace TaldaTra.Hardware.Windows.ReceiptPrintouts
             // Queries WMI Win32_Printer and returns the name of the first printer whose Default
             // flag is true; a missing or non-boolean flag counts as false, and null comes back
             // when no printer is the default.
-            ManagementObjectSearcher searcher = new ManagementObjectSearcher(new ObjectQuery("SELECT * FROM Win32_Printer"));
-            foreach (ManagementObject prn in searcher.Get())
+            using ManagementObjectSearcher searcher = new ManagementObjectSearcher(new ObjectQuery("SELECT * FROM Win32_Printer"));
+            using ManagementObjectCollection printers = searcher.Get();
+            foreach (ManagementObject prn in printers)
             {
                 if (prn["Default"] as bool? ?? false)
                     return prn["Name"] as string;
