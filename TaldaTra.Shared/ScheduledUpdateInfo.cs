@@ -87,7 +87,7 @@ public class ScheduledUpdateInfo
     {
         var result = TryLoad();
         // Both a failed read and a successful read with no schedule end up as null here.
-        if (result.IsOk != true)
+        if (!result.IsOk)
             return null;
         
         return result.Value!.ScheduledUpdate;
