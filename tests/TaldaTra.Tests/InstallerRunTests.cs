@@ -31,7 +31,7 @@ public class InstallerRunTests
         var root = new DirectoryInfo(AppContext.BaseDirectory);
         while (!File.Exists(Path.Combine(root.FullName, "TaldaTra.sln"))) root = root.Parent!;
         var target = Shared(Directory.CreateTempSubdirectory("taldatra-programs-").FullName);
-        foreach (var (name, source) in new[] { ("installer", "002_Bootstrapper"), ("msiexec", "stubs/msiexec") })
+        foreach (var (name, source) in new[] { ("installer", "TaldaTra.Bootstrapper"), ("msiexec", "stubs/msiexec") })
         {
             var from = Path.Combine(root.FullName, source, "bin", Configuration, "net48");
             var to = Path.Combine(target, name);
