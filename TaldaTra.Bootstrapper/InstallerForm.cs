@@ -854,9 +854,8 @@ public class InstallerForm : Form
         while (true)
         {
             var currentInstalls = await Task.Run(FindExistingPellenixHardwareAgent);
-            var matchingInstalls = currentInstalls;
 
-            var machineWideRequirementRemains = RequiresElevationForInstallOrUpdate(matchingInstalls);
+            var machineWideRequirementRemains = RequiresElevationForInstallOrUpdate(currentInstalls);
 
             if (!machineWideRequirementRemains)
             {
@@ -995,7 +994,7 @@ public class InstallerForm : Form
         // Fallback UninstallString which might be EXE+args
         if (!string.IsNullOrWhiteSpace(app.UninstallString))
         {
-            var _ = await TryUninstallString(app.UninstallString, app.RequiresElevation);
+            await TryUninstallString(app.UninstallString, app.RequiresElevation);
         }
     }
 
