@@ -56,7 +56,7 @@ namespace TaldaTra.Helpers
                     ZipFile.CreateFromDirectory(tempFolderPath, zipFilePath);
 
                     // Notify the user
-                    MessageBox.Show($"Logs have been successfully saved to {zipFilePath}", "Logs Generated", MessageBoxButton.OK, MessageBoxImage.Information); ;
+                    MessageBox.Show($"Logs have been successfully saved to {zipFilePath}", "Logs Generated", MessageBoxButton.OK, MessageBoxImage.Information);
                 }
 
                 // Clean up temporary files

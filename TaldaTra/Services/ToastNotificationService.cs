@@ -95,28 +95,28 @@ public class ToastNotificationService : IToastNotificationService
 
         _logger.LogInformation("Show {logMessageSuffix}", logMessageSuffix);
 
-        var tosastNotification = new ToastNotification(toastContent.GetXml())
+        var toastNotification = new ToastNotification(toastContent.GetXml())
         {
             ExpirationTime = displayTill
         };
 
-        tosastNotification.Activated += (sender, args) =>
+        toastNotification.Activated += (sender, args) =>
         {
             _logger.LogInformation("Activation {logMessageSuffix}", logMessageSuffix);
             NotificationEventHandler(args);
         };
 
-        tosastNotification.Failed += (_, args) =>
+        toastNotification.Failed += (_, args) =>
         {
             _logger.LogWarning(args.ErrorCode, "Failed {logMessageSuffix}", logMessageSuffix);
         };
 
-        tosastNotification.Dismissed += (_, args) =>
+        toastNotification.Dismissed += (_, args) =>
         {
             _logger.LogInformation("Dismissed: {reason}, {logMessageSuffix}", args.Reason, logMessageSuffix);
         };
 
-        ToastNotificationManager.CreateToastNotifier().Show(tosastNotification);
+        ToastNotificationManager.CreateToastNotifier().Show(toastNotification);
     }
 
     private void NotificationEventHandler(object args)

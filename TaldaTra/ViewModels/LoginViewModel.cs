@@ -72,7 +72,7 @@ namespace TaldaTra.ViewModels
         public bool RememberMe
         {
             get => _rememberMe;
-            set => OnRemeberMeChanged(value);
+            set => OnRememberMeChanged(value);
         }
 
         public string ForgotPasswordUrl => "https://login.vendor.example/forgot-password";
@@ -103,7 +103,7 @@ namespace TaldaTra.ViewModels
             UpdateProperty("ErrorText");
         }
 
-        private void OnRemeberMeChanged(bool value)
+        private void OnRememberMeChanged(bool value)
         {
             SetProperty(ref _rememberMe, value);
             UpdateProperty("RememberMe");

@@ -637,10 +637,10 @@ namespace TaldaTra.ViewModels
         public ICommand StoreChangeConfirmationCancelCommand { get; }
         private void StoreChangeConfirmationCancel()
         {
-            var x = _selectedStore;
+            var previousStore = _selectedStore;
             // this resets the combobox to the previous selection
             SelectedStore = null;
-            SelectedStore = x;
+            SelectedStore = previousStore;
             _newStoreSelection = null;
             StoreChangeConfirmationIsOpen = false;
             _shellWindow.Pin = _pin;
