@@ -94,8 +94,7 @@ namespace TaldaTra.Hardware.Windows
 
         private void AdjustFeederSetting(ScannerFeederType feeder)
         {
-            int intent = (int)feeder;
-            WiaHelper.SetProperty(_scannerDevice!.Properties, WiaPropertyId.DPS_DOCUMENT_HANDLING_SELECT, intent);
+            WiaHelper.SetProperty(_scannerDevice!.Properties, WiaPropertyId.DPS_DOCUMENT_HANDLING_SELECT, (int)feeder);
         }
 
         private void AdjustColorModeSetting(ScannerColorMode colorMode)
@@ -113,8 +112,7 @@ namespace TaldaTra.Hardware.Windows
         {
             if (!_supportedResolutions.Any(x => x == requestedDpi))
             {
-                int closestAvailable = GetSupportedDpiClosestToRequest(requestedDpi);
-                return closestAvailable;
+                return GetSupportedDpiClosestToRequest(requestedDpi);
             }
 
             return requestedDpi;

@@ -196,7 +196,7 @@ namespace TaldaTra.Hardware.Windows
                 connection.Open();
                 var printerInstance = Zebra.Sdk.Printer.ZebraPrinterFactory.GetInstance(connection);
 
-                var currentStatus = printerInstance.GetCurrentStatus();
+                printerInstance.GetCurrentStatus();
 
                 connection.Write(Encoding.UTF8.GetBytes(TestLabel));
 

@@ -35,11 +35,11 @@ namespace TaldaTra.Hardware.Windows
             string? uuid = null;
             try
             {
-                ManagementScope theScope = new ManagementScope(@"\\localhost\root\CIMV2");
-                theScope.Connect();
-                ObjectQuery theInstance = new ObjectQuery("SELECT UUID FROM Win32_ComputerSystemProduct");
-                ManagementObjectSearcher theSearcher = new ManagementObjectSearcher(theScope, theInstance);
-                foreach (ManagementObject queryObj in theSearcher.Get())
+                ManagementScope scope = new ManagementScope(@"\\localhost\root\CIMV2");
+                scope.Connect();
+                ObjectQuery query = new ObjectQuery("SELECT UUID FROM Win32_ComputerSystemProduct");
+                ManagementObjectSearcher searcher = new ManagementObjectSearcher(scope, query);
+                foreach (ManagementObject queryObj in searcher.Get())
                 {
                     uuid = queryObj["UUID"] as string;
                 }

@@ -85,7 +85,7 @@ namespace TaldaTra.Hardware.Windows.Helpers
             await navigated.Task;
             this.WebView.NavigationCompleted -= OnNavigationCompleted;
 
-            // The name follows the receipt_*.pdf pattern, which DeleteOldRecipts uses to remove
+            // The name follows the receipt_*.pdf pattern, which DeleteOldReceipts uses to remove
             // this file, together with earlier receipts, once printing is done.
             var receiptPdfPath = Path.Combine(Constants.TempPath, $"receipt_{DateTimeOffset.Now:yyyyMMddHHmmss}.pdf");
 
@@ -104,7 +104,7 @@ namespace TaldaTra.Hardware.Windows.Helpers
 
             // This runs after a success and after a logged failure alike, so each call clears
             // every receipt PDF left in the temp folder.
-            DeleteOldRecipts(Constants.TempPath);
+            DeleteOldReceipts(Constants.TempPath);
         }
 
         public static string ReplaceSpacesWithPlusInBase64Images(string contentHtml)
@@ -207,43 +207,43 @@ namespace TaldaTra.Hardware.Windows.Helpers
 
         private string GetSumatraPdfPath()
         {
-            var sumatraExexName = "SumatraPDF.exe";
+            var sumatraPdfExeName = "SumatraPDF.exe";
             // Prefers a copy under the application data folder. If that copy is missing, the
             // installed executable is copied there, creating the folder first; an empty string
             // tells the caller that neither exists.
-            var sumatraDir = Path.Combine(Constants.PellenixApplicationDataPath, "SumatraPDF", sumatraExexName);
+            var sumatraPdfPath = Path.Combine(Constants.PellenixApplicationDataPath, "SumatraPDF", sumatraPdfExeName);
 
-            if (File.Exists(sumatraDir))
+            if (File.Exists(sumatraPdfPath))
             {
-                return sumatraDir;
+                return sumatraPdfPath;
             }
 
-            var sumatraInstallDir = Path.Combine(Constants.Core.SumatraPdfDir, sumatraExexName);
+            var installedSumatraPdfPath = Path.Combine(Constants.Core.SumatraPdfDir, sumatraPdfExeName);
 
-            if (!File.Exists(sumatraInstallDir))
+            if (!File.Exists(installedSumatraPdfPath))
             {
-                this._logger.LogError("{sumatraPdf} not exist", sumatraInstallDir);
+                this._logger.LogError("{sumatraPdf} not exist", installedSumatraPdfPath);
                 return string.Empty;
             }
 
-            if (!Directory.Exists(Path.GetDirectoryName(sumatraDir)))
+            if (!Directory.Exists(Path.GetDirectoryName(sumatraPdfPath)))
             {
-                Directory.CreateDirectory(Path.GetDirectoryName(sumatraDir));
+                Directory.CreateDirectory(Path.GetDirectoryName(sumatraPdfPath));
             }
 
-            File.Copy(sumatraInstallDir, sumatraDir);
+            File.Copy(installedSumatraPdfPath, sumatraPdfPath);
 
-            if (File.Exists(sumatraDir))
+            if (File.Exists(sumatraPdfPath))
             {
-                return sumatraDir;
+                return sumatraPdfPath;
             }
 
-            this._logger.LogError("{sumatraPdf} not exist", sumatraDir);
+            this._logger.LogError("{sumatraPdf} not exist", sumatraPdfPath);
 
             return string.Empty;
         }
 
-       private void DeleteOldRecipts(string tempPath)
+       private void DeleteOldReceipts(string tempPath)
        {
            var tempReceipts = Directory.GetFiles(tempPath, "receipt_*.pdf", SearchOption.TopDirectoryOnly).ToList();
 

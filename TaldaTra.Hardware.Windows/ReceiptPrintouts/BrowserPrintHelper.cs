@@ -72,25 +72,25 @@ namespace TaldaTra.Hardware.Windows.ReceiptPrintouts
             PrintPageURL(url, false);
         }
 
-        void runBrowserThread(Uri url)
+        void RunBrowserThread(Uri url)
         {
             // The browser control needs an STA thread, and Application.Run keeps a message loop
             // running on it so that navigation finishes and DocumentCompleted is raised there.
-            var _th1 = new Thread(() =>
+            var browserThread = new Thread(() =>
             {
-                var webBrowser1 = new WebBrowser();
-                webBrowser1.DocumentCompleted += PrintDocument;
-                webBrowser1.Url = url;
+                var webBrowser = new WebBrowser();
+                webBrowser.DocumentCompleted += PrintDocument;
+                webBrowser.Url = url;
                 System.Windows.Forms.Application.Run();
             });
-            _th1.SetApartmentState(ApartmentState.STA);
-            _th1.Start();
+            browserThread.SetApartmentState(ApartmentState.STA);
+            browserThread.Start();
         }
 
         /// <param name="url">URL of object to print</param>
         public void PrintPageURL(string url, bool popDrawer, string popCode = "")
         {
-            runBrowserThread(new Uri(url));
+            RunBrowserThread(new Uri(url));
             // The drawer code is sent to the printer as a raw string only when popDrawer is true
             // and popCode is non-empty.
             if (!string.IsNullOrEmpty(popCode)&popDrawer)
@@ -109,9 +109,9 @@ namespace TaldaTra.Hardware.Windows.ReceiptPrintouts
             if (PaperSize != 0)
             {
                 PrinterSettings settings = new PrinterSettings();
-                PrinterSettings.DEVMODE Devmode = settings.GetPrinterSettings(TargetPrinterName);
-                Devmode.dmPaperSize = PaperSize;
-                settings.ChangePrinterSetting(TargetPrinterName, Devmode);
+                PrinterSettings.DEVMODE devmode = settings.GetPrinterSettings(TargetPrinterName);
+                devmode.dmPaperSize = PaperSize;
+                settings.ChangePrinterSetting(TargetPrinterName, devmode);
             }
 
             //temporarily set required printer as default 
@@ -151,7 +151,7 @@ namespace TaldaTra.Hardware.Windows.ReceiptPrintouts
             {
                 //release temporary browser
                 control?.Dispose();
-                // Ends the message loop that runBrowserThread started, so the thread finishes.
+                // Ends the message loop that RunBrowserThread started, so the thread finishes.
                 System.Windows.Forms.Application.ExitThread();
             }
         }
