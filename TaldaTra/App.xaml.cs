@@ -140,7 +140,7 @@ namespace TaldaTra
             services.AddSingleton<PrintHtmlHelper>();
             services.AddSingleton<IPrintHtmlHelper>(provider => provider.GetRequiredService<PrintHtmlHelper>());
 
-            services.AddSingleton<IStaDispacher, StaDispacher>();
+            services.AddSingleton<IStaDispatcher, StaDispatcher>();
             services.AddSingleton<IToastNotificationService, ToastNotificationService>();
             services.AddSingleton<INavigationService, NavigationService>();
             services.AddSingleton<IPopupDialogService, PopupDialogService>();

@@ -11,7 +11,7 @@ public interface IAuthService
     void SetTokens(PellenixTokens tokens);
     void ClearTokens();
     
-    Task<Result<PellenixTokens, ErrorResponse>> Login(string username, string password, bool remeberMe);
+    Task<Result<PellenixTokens, ErrorResponse>> Login(string username, string password, bool rememberMe);
     Task<Result<PellenixTokens, ErrorResponse>> Login();
     Task Logout();
     

@@ -49,7 +49,7 @@ namespace TaldaTra.Logic.Services
 
         #region Login
 
-        public async Task<Result<PellenixTokens, ErrorResponse>> Login(string username, string password, bool remeberMe)
+        public async Task<Result<PellenixTokens, ErrorResponse>> Login(string username, string password, bool rememberMe)
         {
             try
             {
@@ -68,7 +68,7 @@ namespace TaldaTra.Logic.Services
 
                     SetTokens(result.Value!);
 
-                    if (remeberMe)
+                    if (rememberMe)
                         SaveCredentials(username, password);
 
                     StartTokenRefreshLoop();

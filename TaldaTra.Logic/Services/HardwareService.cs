@@ -23,7 +23,7 @@ public class HardwareService : IHardwareService
     private readonly ISystemFunctions _systemFunctions;
     private readonly ILorveTraClient _lorveTraClient;
     private readonly IEventAggregator _eventAggregator;
-    private readonly IStaDispacher _staDispacher;
+    private readonly IStaDispatcher _staDispatcher;
     private readonly IToastNotificationService _toastNotificationService;
     private readonly IScannerService _scannerService;
     private readonly JsonSerializerOptions _jsonSerializerOptions;
@@ -47,7 +47,7 @@ public class HardwareService : IHardwareService
 
     public HardwareService(ILogger<HardwareService> logger, ILorveTraClient lorveTraClient,
         ISystemFunctions systemFunctions, IPrinters printers, IStorageService storage, IEventAggregator eventAggregator,
-        IStaDispacher staDispacher, IToastNotificationService toastNotificationService, IScannerService scannerService, IStoreService storeService)
+        IStaDispatcher staDispatcher, IToastNotificationService toastNotificationService, IScannerService scannerService, IStoreService storeService)
     {
         _logger = logger;
         _lorveTraClient = lorveTraClient;
@@ -55,7 +55,7 @@ public class HardwareService : IHardwareService
         _printers = printers;
         _storage = storage;
         _eventAggregator = eventAggregator;
-        _staDispacher = staDispacher;
+        _staDispatcher = staDispatcher;
         _toastNotificationService = toastNotificationService;
         _scannerService = scannerService;
         _storeService = storeService;
@@ -346,7 +346,7 @@ public class HardwareService : IHardwareService
         }
 
         _logger.LogInformation("Printing on " + SelectedPrinterReceipt.Name);
-        _staDispacher.Dispach(() =>
+        _staDispatcher.Dispatch(() =>
         {
             PrintReceipt(SelectedPrinterReceipt, UrlDecode(printAction.PrintContent));
         });

@@ -128,8 +128,7 @@ public class StorageService : IStorageService
         {
             await _semaphoreSlim.WaitAsync();
             var serializedSettings = await File.ReadAllTextAsync(PathToSettingsFile);
-            var settings = JsonSerializer.Deserialize<Settings>(serializedSettings);
-            return settings;
+            return JsonSerializer.Deserialize<Settings>(serializedSettings);
         }
         catch (Exception e)
         {

@@ -19,7 +19,7 @@ public class UpdateService : IUpdateService
     private readonly IToastNotificationService _toastNotificationService;
     private readonly IEventAggregator _eventAggregator;
     private readonly INavigationService _navigationService;
-    private readonly IStaDispacher _staDispacher;
+    private readonly IStaDispatcher _staDispatcher;
     private readonly ISystemUpdater _systemUpdater;
     private bool _isVersionWatcherLoopActive;
     
@@ -28,9 +28,9 @@ public class UpdateService : IUpdateService
     public string Version { get; private set; }
     public bool DownloadInstallerInProgress;
 
-    public bool IsNewVersionWaittingToInstall => !string.IsNullOrWhiteSpace(NewVersionWaittingToInstallPath);
+    public bool IsNewVersionWaitingToInstall => !string.IsNullOrWhiteSpace(NewVersionWaitingToInstallPath);
 
-    public string NewVersionWaittingToInstallPath { get; set; }
+    public string NewVersionWaitingToInstallPath { get; set; }
 
     
     public UpdateService(
@@ -40,18 +40,18 @@ public class UpdateService : IUpdateService
         IToastNotificationService toastNotificationService,
         IEventAggregator eventAggregator,
         INavigationService navigationService,
-        IStaDispacher staDispacher)
+        IStaDispatcher staDispatcher)
     {
         _logger = logger;
         _popupDialogService = popupDialogService;
         _toastNotificationService = toastNotificationService;
         _eventAggregator = eventAggregator;
         _navigationService = navigationService;
-        _staDispacher = staDispacher;
+        _staDispatcher = staDispatcher;
         _systemUpdater = systemUpdater;
         _installersDir = Path.Combine(Constants.PellenixApplicationDataPath, "Installers");
         Version = GetCurrentVersion();
-        NewVersionWaittingToInstallPath = string.Empty;
+        NewVersionWaitingToInstallPath = string.Empty;
 
         _logger.LogInformation("Current version " + GetCurrentVersion() + ".");
         DeleteOldInstallersFiles();
@@ -81,7 +81,7 @@ public class UpdateService : IUpdateService
             return;
         }
 
-        NewVersionWaittingToInstallPath = string.Empty;
+        NewVersionWaitingToInstallPath = string.Empty;
         var downloadedInstaller = await DownloadInstaller(newVersion.Value);
         if (downloadedInstaller.IsError)
         {
@@ -96,24 +96,24 @@ public class UpdateService : IUpdateService
 
     private async void InstallNewVersion()
     {
-        if(string.IsNullOrWhiteSpace(NewVersionWaittingToInstallPath))
+        if(string.IsNullOrWhiteSpace(NewVersionWaitingToInstallPath))
             return;
         
-        _staDispacher.Dispach(async () => await _popupDialogService.ShowWait());
-        _staDispacher.Dispach(() => _navigationService.RequestNavigate("Login"));
+        _staDispatcher.Dispatch(async () => await _popupDialogService.ShowWait());
+        _staDispatcher.Dispatch(() => _navigationService.RequestNavigate("Login"));
         _eventAggregator.GetEvent<SignOut>().Publish();
         
-        var installResult = await _systemUpdater.Install(NewVersionWaittingToInstallPath);
-        _staDispacher.Dispach(async () => await _popupDialogService.CloseWait());
+        var installResult = await _systemUpdater.Install(NewVersionWaitingToInstallPath);
+        _staDispatcher.Dispatch(async () => await _popupDialogService.CloseWait());
         
         if (installResult.IsOk)
         {
-            NewVersionWaittingToInstallPath = string.Empty;
+            NewVersionWaitingToInstallPath = string.Empty;
             return;
         }
         
         _logger.LogInformation("Could not install a new version: " + installResult.Error);
-        _staDispacher.Dispach(() => _popupDialogService.ShowAlert(PellenixResource.Updater_CouldNotUpdate));
+        _staDispatcher.Dispatch(() => _popupDialogService.ShowAlert(PellenixResource.Updater_CouldNotUpdate));
     }
 
     private async Task<Result<string, string>> DownloadInstaller(Version version)
@@ -163,8 +163,7 @@ public class UpdateService : IUpdateService
         {
             var versionAsString = await client.GetStringAsync(Constants.UpdatesUrl + "/latest_version.txt");
 
-            Result<Version, string> result = ParseVersion(versionAsString);
-            return result.IsError ? Result.Failed<Version, string>(result.Error) : Result.Ok<Version, string>(result.Value);
+            return ParseVersion(versionAsString);
         }
         catch (Exception exception)
         {
@@ -216,7 +215,7 @@ public class UpdateService : IUpdateService
             while (_isVersionWatcherLoopActive)
             {
                 _logger.LogInformation("Version watcher loop iteration...");
-                if (IsNewVersionWaittingToInstall || DownloadInstallerInProgress)
+                if (IsNewVersionWaitingToInstall || DownloadInstallerInProgress)
                 {
                     break;
                 }
@@ -243,7 +242,7 @@ public class UpdateService : IUpdateService
                     break;
                 }
 
-                NewVersionWaittingToInstallPath = downloadedInstaller.Value;
+                NewVersionWaitingToInstallPath = downloadedInstaller.Value;
                 _toastNotificationService.ShowUpdateInformation(60);
                 _eventAggregator.GetEvent<NewVersionUpdate>().Publish();
 

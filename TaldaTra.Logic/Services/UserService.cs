@@ -39,10 +39,10 @@ public class UserService : IUserService
 
     public async Task<bool> FetchProfile()
     {
-        var possibleCurrentEntity = await _lorveTraClient.GetProfile();
-        if (possibleCurrentEntity.IsOk)
+        var profileResult = await _lorveTraClient.GetProfile();
+        if (profileResult.IsOk)
         {
-            profile = possibleCurrentEntity.Value;
+            profile = profileResult.Value;
             return true;
         }
         else

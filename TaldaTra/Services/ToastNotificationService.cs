@@ -21,16 +21,16 @@ public class ToastNotificationService : IToastNotificationService
     private readonly Uri _imageErrorUri;
     private readonly Uri _imageInfoUri;
     private readonly ILogger<ToastNotificationService> _logger;
-    private readonly IStaDispacher _staDispacher;
+    private readonly IStaDispatcher _staDispatcher;
 
     public ToastNotificationService(
         ILogger<ToastNotificationService> logger,
         IEventAggregator eventAggregator,
-        IStaDispacher staDispacher)
+        IStaDispatcher staDispatcher)
     {
         _logger = logger;
         _eventAggregator = eventAggregator;
-        _staDispacher = staDispacher;
+        _staDispatcher = staDispatcher;
 
         eventAggregator.GetEvent<SignOut>().Subscribe(ClearAllNotifications);
 

@@ -59,7 +59,7 @@ public sealed class RecordingScannerService : IScannerService
     public List<IFlatbedScanner> GetFlatbedScanners() => new() { Scanner };
 }
 
-public sealed class RecordingSystem : ISystemFunctions, IStaDispacher, IToastNotificationService, ISystemUpdater, IPopupDialogService, INavigationService
+public sealed class RecordingSystem : ISystemFunctions, IStaDispatcher, IToastNotificationService, ISystemUpdater, IPopupDialogService, INavigationService
 {
     public string MachineId => "machine";
     public string MachineName => "machine";
@@ -70,7 +70,7 @@ public sealed class RecordingSystem : ISystemFunctions, IStaDispacher, IToastNot
 
     public void OpenFile(string filePath) => Opened.Add(filePath);
     public void OpenWebsite(Uri website) => Opened.Add(website.ToString());
-    public void Dispach(Action action) => action();
+    public void Dispatch(Action action) => action();
     public void ShowInfo(string title, string content, int displayTime = 5) { lock (Toasts) Toasts.Add("info:" + content); }
     public void ShowError(string title, string content, int displayTime = 5) { lock (Toasts) Toasts.Add("error:" + content); }
     public void ClearAllNotifications() { lock (Toasts) Toasts.Clear(); }

@@ -4,8 +4,8 @@ using TaldaTra.Logic.Interfaces;
 
 namespace TaldaTra.Services;
 
-public class StaDispacher : IStaDispacher
+public class StaDispatcher : IStaDispatcher
 {
-    public void Dispach(Action action)
+    public void Dispatch(Action action)
         => Application.Current.Dispatcher.Invoke(action);
 }

@@ -1,6 +1,0 @@
-namespace TaldaTra.Logic.Interfaces;
-
-public interface IStaDispacher
-{
-    void Dispach(Action action);
-}

@@ -1,0 +1,6 @@
+namespace TaldaTra.Logic.Interfaces;
+
+public interface IStaDispatcher
+{
+    void Dispatch(Action action);
+}
