@@ -148,7 +148,6 @@ public class LorveTraClient : ILorveTraClient
         
         try
         {
-            var mappedTest = PellenixMapper.Map<PellenixConfig, ConfigDto>(new PellenixConfig(code));
             var apiResult = await _httpClientService.GetApiCall<ConfigResponseDto>(path);
 
             if (apiResult.IsError)
@@ -166,8 +165,8 @@ public class LorveTraClient : ILorveTraClient
     public async Task<Result<PellenixImage, string>> UploadImage(PellenixStore store, PellenixLocation location, string imagePath, string restaurantId, string fileDescription, string uploadType, string typeId, string detailName)
     {
         var baseUrl = Constants.HintsServiceUrl(store.GetUrlSafeIdentifier());
-        var requestUri = $"file/restaurant/1/image/upload/general";
-        var path = $"{baseUrl}{requestUri}";
+        var path = "file/restaurant/1/image/upload/general";
+        var requestUri = $"{baseUrl}{path}";
 
         _logger.LogInformation("Uploading image to restaurant: {0}", imagePath);
 
@@ -184,7 +183,7 @@ public class LorveTraClient : ILorveTraClient
                 multiContent.Add(new StringContent(typeId), "typeId");
                 multiContent.Add(new StringContent(detailName), "detailName");
 
-                var apiResult = await _httpClientService.PostApiCall<ImageUploadResponseDto>(path, multiContent, "SellPellenix");
+                var apiResult = await _httpClientService.PostApiCall<ImageUploadResponseDto>(requestUri, multiContent, "SellPellenix");
 
                 return apiResult.IsOk ? Result<PellenixImage, string>.Ok(new PellenixImage()) : Result<PellenixImage, string>.Failed(apiResult.Error.Type);
             }
