@@ -53,7 +53,7 @@ public class UpdateService : IUpdateService
         Version = GetCurrentVersion();
         NewVersionWaitingToInstallPath = string.Empty;
 
-        _logger.LogInformation("Current version " + GetCurrentVersion() + ".");
+        _logger.LogInformation("Current version " + Version + ".");
         DeleteOldInstallersFiles();
 
         eventAggregator.GetEvent<SignOut>().Subscribe(StopVersionWatcherLoop);
